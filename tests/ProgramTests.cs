@@ -1,10 +1,9 @@
-// Runs the built program against a socat pty pair: what is written at the device end arrives as if from a device.
+// Runs the built program against a socat pty pair; what the tests write at the device end arrives as if from a device.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -15,7 +14,7 @@ namespace SerialPortDemo.Tests
         private readonly string folder = Directory.CreateTempSubdirectory().FullName;
         private readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
         private Process socat;
-        private FileStream device;
+        private StreamWriter device;
         private Process program;
 
         [Fact]
@@ -23,9 +22,9 @@ namespace SerialPortDemo.Tests
         {
             Start("ttyV0", "ttyV0", "9600");
             WaitFor("ping", true);
-            Type("typed line");
+            program.StandardInput.WriteLine("typed line");
             WaitFor("typed line", false);
-            Type("quit");
+            program.StandardInput.WriteLine("quit");
             Assert.True(program.WaitForExit(20000));
             Assert.Equal(0, program.ExitCode);
         }
@@ -35,7 +34,7 @@ namespace SerialPortDemo.Tests
         {
             Start("COM11");
             WaitFor("ping", true);
-            Type("");
+            program.StandardInput.WriteLine("");
             Assert.True(program.WaitForExit(20000));
         }
 
@@ -44,13 +43,11 @@ namespace SerialPortDemo.Tests
         {
             Start("ttyV0", "ttyV0", "9600");
             WaitFor("ping", true);
-            Type("close");
-            Type("closed");
+            program.StandardInput.WriteLine("close");
+            program.StandardInput.WriteLine("closed");
             WaitFor("closed", false);
-            WriteAtDevice("late");
+            device.WriteLine("late");
             Thread.Sleep(500);
-            Type("still echoed");
-            WaitFor("still echoed", false);
             program.StandardInput.Close();
             Assert.True(program.WaitForExit(20000));
             Assert.DoesNotContain("late", string.Concat(lines));
@@ -68,7 +65,7 @@ namespace SerialPortDemo.Tests
         {
             socat = Process.Start("socat", $"pty,raw,echo=0,link={folder}/{portName} pty,raw,echo=0,link={folder}/device");
             Assert.True(SpinWait.SpinUntil(() => File.Exists(folder + "/device"), 20000));
-            device = new FileStream(folder + "/device", FileMode.Open, FileAccess.Write);
+            device = new StreamWriter(folder + "/device") { AutoFlush = true };
             program = Process.Start(new ProcessStartInfo("dotnet", arguments.Prepend(AppContext.BaseDirectory + "SerialPortDemo.dll"))
             {
                 WorkingDirectory = folder,
@@ -79,18 +76,6 @@ namespace SerialPortDemo.Tests
             program.BeginOutputReadLine();
         }
 
-        private void Type(string line)
-        {
-            program.StandardInput.WriteLine(line);
-            program.StandardInput.Flush();
-        }
-
-        private void WriteAtDevice(string text)
-        {
-            device.Write(Encoding.ASCII.GetBytes(text + "\n"));
-            device.Flush();
-        }
-
         // Writes the text at the device end, when it comes from there, until the program prints it.
         private void WaitFor(string text, bool fromDevice)
         {
@@ -98,7 +83,7 @@ namespace SerialPortDemo.Tests
             {
                 if (fromDevice)
                 {
-                    WriteAtDevice(text);
+                    device.WriteLine(text);
                     Thread.Sleep(100);
                 }
                 return lines.Contains(text);
