@@ -22,7 +22,7 @@ namespace SerialPortDemo
                 // With no arguments, the program uses COM11 at 9600 baud.
                 args = new string[] { "COM11", "9600" };
             }
-            _SerialPort = new SerialPort(args[0], int.Parse(args[1]), Parity.None, 8, StopBits.One);
+            _SerialPort = new SerialPort(args[0], int.Parse(args.Length > 1 ? args[1] : "9600"), Parity.None, 8, StopBits.One);
             // The port raises DataReceived on a secondary thread, so received text can appear
             // among echoed console lines.
             _SerialPort.DataReceived += _SerialPort_DataReceived;
@@ -54,9 +54,17 @@ namespace SerialPortDemo
         }
         private static void OpenPort(object paremeter)
         {
-            if (!_SerialPort.IsOpen)
+            try
             {
-                _SerialPort.Open();
+                if (!_SerialPort.IsOpen)
+                {
+                    _SerialPort.Open();
+                }
+            }
+            catch (Exception ex)
+            {
+                // A missing or busy port is reported, and the input loop goes on.
+                Console.WriteLine(ex.Message);
             }
         }
         private static void _SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)

@@ -39,9 +39,19 @@ namespace SerialPortDemo.Tests
         }
 
         [Fact]
+        public void AMissingPortIsReportedAndTheLoopGoesOn()
+        {
+            Start("ttyV0", "missing", "9600");
+            Assert.True(SpinWait.SpinUntil(() => lines.Any(line => line?.Contains("missing") == true), 20000));
+            program.StandardInput.WriteLine("quit");
+            Assert.True(program.WaitForExit(20000));
+            Assert.Equal(0, program.ExitCode);
+        }
+
+        [Fact]
         public void CloseStopsPrintingButKeepsEchoing()
         {
-            Start("ttyV0", "ttyV0", "9600");
+            Start("ttyV0", "ttyV0");
             WaitFor("ping", true);
             program.StandardInput.WriteLine("close");
             program.StandardInput.WriteLine("closed");
