@@ -16,7 +16,7 @@ namespace SerialPortDemo
 
         static void Main(string[] args)
         {
-            string colseor;
+            string line;
             if (args.Length == 0)
             {
                 // With no arguments, the program uses COM11 at 9600 baud.
@@ -29,20 +29,20 @@ namespace SerialPortDemo
             // Opening on a pool thread lets the input loop start at once; OpenPort ignores its
             // argument and uses the field.
             ThreadPool.QueueUserWorkItem(OpenPort, _SerialPort);
-            colseor = string.Empty;
+            line = string.Empty;
             // An empty line, or null at end of input, ends the loop.
-            while (!string.IsNullOrEmpty(colseor = Console.ReadLine()))
+            while (!string.IsNullOrEmpty(line = Console.ReadLine()))
             {
-                Console.WriteLine(colseor);
+                Console.WriteLine(line);
                 // "close" shuts the port but keeps the loop running, and nothing reopens it.
-                if (colseor == "close")
+                if (line == "close")
                 {
                     if (_SerialPort.IsOpen)
                     {
                         _SerialPort.Close();
                     }
                 }
-                else if (colseor == "quit")
+                else if (line == "quit")
                 {
                     if (_SerialPort.IsOpen)
                     {
