@@ -52,7 +52,7 @@ namespace SerialPortDemo
                 }
             }
         }
-        private static void OpenPort(object paremeter)
+        private static void OpenPort(object state)
         {
             try
             {
